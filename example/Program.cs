@@ -18,5 +18,15 @@ Console.WriteLine($"rule: {universe.Rule}");
 Console.WriteLine($"generation: {universe.Generation}");
 Console.WriteLine($"population: {universe.Population}");
 Console.WriteLine($"bounding box: {(universe.BoundingBox is CellBox box ? box.ToString() : "empty")}");
-Console.Write(universe.ToRle());
+string text;
+try
+{
+    text = universe.ToRle();
+}
+catch (InvalidOperationException)
+{
+    // RLE can't carry a pattern beyond the editing box; Macrocell can.
+    text = universe.ToMacrocell();
+}
+Console.Write(text);
 return 0;

@@ -86,8 +86,10 @@ namespace MellaVel
             Patterns.CheckRegion(width, height, x0, y0, x1, y1);
             if (invert && x0 == 0 && y0 == 0 && x1 == width - 1 && y1 == height - 1)
                 throw new ArgumentException($"the rectangle ({x0}, {y0}) to ({x1}, {y1}) covers the whole {width}x{height} grid, so nothing lies outside it to advance");
-            // The still part is the same before every step, so one copy serves all n.
-            var still = (byte[])world.Cells.Clone();
+            // The advancing part runs alone: the still part is emptied for the run and gets its cells back after it,
+            // and whatever the run moved across the edge is cut there.
+            var before = (byte[])world.Cells.Clone();
+            Keep(world.Cells, new byte[before.Length], width, height, x0, y0, x1, y1, invert);
             for (var i = 0; i < n; i++)
             {
                 try
@@ -96,18 +98,24 @@ namespace MellaVel
                 }
                 catch (OperationCanceledException)
                 {
-                    // A canceled step leaves the cells as they were, i generations on.
+                    // A canceled advance leaves the cells as they were and names how far it got.
+                    before.CopyTo(world.Cells, 0);
                     throw Canceled(cancellationToken, i);
                 }
-                var cells = world.Cells;
-                for (var y = 0; y < height; y++)
+            }
+            Keep(world.Cells, before, width, height, x0, y0, x1, y1, invert);
+        }
+
+        // Copies the still part's cells from source into cells: outside the rectangle, or inside it with invert.
+        private static void Keep(byte[] cells, byte[] source, int width, int height, int x0, int y0, int x1, int y1, bool invert)
+        {
+            for (var y = 0; y < height; y++)
+            {
+                for (var x = 0; x < width; x++)
                 {
-                    for (var x = 0; x < width; x++)
-                    {
-                        var inside = x >= x0 && x <= x1 && y >= y0 && y <= y1;
-                        if (inside == invert)
-                            cells[y * width + x] = still[y * width + x];
-                    }
+                    var inside = x >= x0 && x <= x1 && y >= y0 && y <= y1;
+                    if (inside == invert)
+                        cells[y * width + x] = source[y * width + x];
                 }
             }
         }

@@ -136,6 +136,13 @@ public class PatternFileTests
         Assert.Equal((new CellBox(-5, 8, -3, 10), 3), (other.BoundingBox, (int)other.Generation));
     }
 
+    [Fact]
+    public void ReadUniverseReadsARuleWrittenAsSurvivalSlashBirth()
+    {
+        HashLife universe = PatternFiles.ReadUniverse("#N t\nx = 3, y = 3, rule = 23/36\nbo$2bo$3o!\n", HashLife.MinMemoryMb).Universe;
+        Assert.Equal(("B36/S23", 5), (universe.Rule, (int)universe.Population));
+    }
+
     [Theory]
     [InlineData("x = 3, y = 3, rule = B3/S23:T8,6\nbo$2bo$3o!\n", typeof(FormatException))]
     [InlineData("x = 1, y = 1, rule = B3/S23\nC!", typeof(FormatException))]

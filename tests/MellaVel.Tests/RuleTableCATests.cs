@@ -150,6 +150,17 @@ public class RuleTableCATests
         }
     }
 
+    [Fact]
+    public void AdvancedSelectionSeesNoCellsOutsideIt()
+    {
+        // Each cell copies its west neighbour, so the rectangle's left column reads the emptied outside.
+        var world = new RuleTableCA(RuleTable.Parse(Drift), 4, 1, new byte[] { 1, 1, 1, 1 }, new Topology(Boundary.Dead));
+
+        world.AdvanceSelection(2, 0, 3, 0);
+
+        Assert.Equal(new byte[] { 1, 1, 0, 1 }, world.State.ToArray());
+    }
+
     [Theory]
     [InlineData("starter")]
     [InlineData("blank")]
