@@ -29,7 +29,7 @@ namespace MellaVel
         const int WindowLevel = 31;
         // Above this many levels, frame rendering tracks the view's quotient bits
         // instead of long offsets.
-        const int Phase2Bits = WindowLevel - 1;
+        const int PixelOffsetBits = WindowLevel - 1;
         const int SplitAfterCollections = 4;
         readonly MultiStateStore _store;
         StateRule _rule;
@@ -189,10 +189,10 @@ namespace MellaVel
         {
             if (x1 < x0 || y1 < y0) return BigInteger.Zero;
             int level = _store.Level;
-            // The root spans -2^(level - 1) upward on each axis, so half is its corner.
-            BigInteger half = -(BigInteger.One << level - 1);
+            // The root spans -2^(level - 1) upward on each axis, so origin is its corner.
+            BigInteger origin = -(BigInteger.One << level - 1);
             // The query's y bounds are taken down by 1 to match tree rows.
-            return CountBig(_store.Root, level, half, half, x0, y0 - 1,
+            return CountBig(_store.Root, level, origin, origin, x0, y0 - 1,
                 x1, y1 - 1, false);
         }
 
@@ -217,8 +217,8 @@ namespace MellaVel
         {
             if (x1 < x0 || y1 < y0) return BigInteger.Zero;
             int level = _store.Level;
-            BigInteger half = -(BigInteger.One << level - 1);
-            return CountBig(_store.Root, level, half, half, x0, y0 - 1,
+            BigInteger origin = -(BigInteger.One << level - 1);
+            return CountBig(_store.Root, level, origin, origin, x0, y0 - 1,
                 x1, y1 - 1, OddLive);
         }
 
@@ -239,7 +239,7 @@ namespace MellaVel
             if (x1 < x0 || y1 < y0) return null;
             MultiStateStore store = _store;
             int level = store.Level;
-            BigInteger half = -(BigInteger.One << level - 1);
+            BigInteger origin = -(BigInteger.One << level - 1);
             var found = new BigInteger[4];
             // The edge memos hold per-edge results, so they are cleared between edges.
             try
@@ -247,7 +247,7 @@ namespace MellaVel
                 for (int edge = 0; edge < 4; edge++)
                 {
                     _edgeMemo.Clear(); _edgeMemoBig.Clear();
-                    BigInteger? extreme = ExtremeBig(store.Root, level, half, half,
+                    BigInteger? extreme = ExtremeBig(store.Root, level, origin, origin,
                         x0, y0 - 1, x1, y1 - 1, edge);
                     // If the first edge finds no cell, the range is empty, and the other edges
                     // would find none either.
@@ -306,8 +306,8 @@ namespace MellaVel
             OpenWindow();
             // The bounds are set before the windows are opened. ExtractIn reads them for every
             // window.
-            for (int row = 0; row < _windowCount; row++)
-                ExtractIn(_windowNode[row], _windowLevel, _windowX[row], _windowY[row]);
+            for (int w = 0; w < _windowCount; w++)
+                ExtractIn(_windowNode[w], _windowLevel, _windowX[w], _windowY[w]);
             _extract = null;
             return cells;
         }
@@ -347,11 +347,11 @@ namespace MellaVel
         BigInteger? ExtremeBig(int n, int k, BigInteger nx, BigInteger ny,
             BigInteger x0, BigInteger y0, BigInteger x1, BigInteger y1, int edge)
         {
-            BigInteger? small = ExtremeSettled(n, k, nx, ny, x0, y0, x1, y1, edge, out bool open);
-            if (!open) return small;
+            BigInteger? settled = ExtremeSettled(n, k, nx, ny, x0, y0, x1, y1, edge, out bool open);
+            if (!open) return settled;
             MultiStateStore store = _store;
             // Edges 0 and 2 look for the smallest coordinate, and edges 1 and 3 for the largest.
-            bool eastish = edge == 0 || edge == 2;
+            bool lowest = edge == 0 || edge == 2;
             var stack = new List<ExtremeFrame> {
                 new ExtremeFrame(n, k, nx, ny) };
             BigInteger? done = null;
@@ -359,10 +359,9 @@ namespace MellaVel
             {
                 int top = stack.Count - 1;
                 var frame = stack[top];
-                // Despite its name, far holds the near quadrants during pass 0 and the far ones
-                // during pass 1.
-                int[] far = frame.Pass == 0 ? EdgeNear[edge] : EdgeFar[edge];
-                if (frame.Index == far.Length)
+                // order holds the near quadrants during pass 0 and the far ones during pass 1.
+                int[] order = frame.Pass == 0 ? EdgeNear[edge] : EdgeFar[edge];
+                if (frame.Index == order.Length)
                 {
                     // A frame is finished once its near pass has a result, because a cell in a
                     // near quadrant always beats any cell in a far one. A near pass with no result
@@ -380,7 +379,7 @@ namespace MellaVel
                         // list; every change to Best, Index or Pass must be stored back into the
                         // stack, as each branch of this loop does.
                         if (done != null && (parent.Best == null
-                            || (eastish ? done.Value < parent.Best.Value : done.Value > parent.Best.Value)))
+                            || (lowest ? done.Value < parent.Best.Value : done.Value > parent.Best.Value)))
                             parent.Best = done;
                         parent.Index++;
                         stack[top - 1] = parent;
@@ -392,7 +391,7 @@ namespace MellaVel
                     }
                     continue;
                 }
-                int q = far[frame.Index];
+                int q = order[frame.Index];
                 var half = BigInteger.One << frame.Level - 1;
                 var qx = (q & 1) != 0 ? frame.X + half : frame.X;
                 var qy = (q & 2) != 0 ? frame.Y + half : frame.Y;
@@ -404,7 +403,7 @@ namespace MellaVel
                 // pattern's size.
                 if (childOpen) { stack.Add(new ExtremeFrame(child, frame.Level - 1, qx, qy)); continue; }
                 if (cs != null && (frame.Best == null
-                    || (eastish ? cs.Value < frame.Best.Value : cs.Value > frame.Best.Value)))
+                    || (lowest ? cs.Value < frame.Best.Value : cs.Value > frame.Best.Value)))
                     frame.Best = cs;
                 frame.Index++;
                 stack[top] = frame;
@@ -464,7 +463,7 @@ namespace MellaVel
                 }
                 return LeafEdge(keep, edge);
             }
-            bool eastish = edge == 0 || edge == 2;
+            bool lowest = edge == 0 || edge == 2;
             long half = size >> 1;
             // Two passes: the quadrants nearest the edge first, then the far ones.
             for (int pass = 0; pass < 2; pass++)
@@ -476,10 +475,10 @@ namespace MellaVel
                     long cx0 = Math.Max(x0, qx) - qx, cx1 = Math.Min(x1, qx + half - 1) - qx;
                     long cy0 = Math.Max(y0, qy) - qy, cy1 = Math.Min(y1, qy + half - 1) - qy;
                     if (cx0 > cx1 || cy0 > cy1) continue; // leaves the box
-                    long q64 = ExtremeLong(store.Kid(n, q), k - 1, cx0, cy0, cx1, cy1, edge);
-                    if (q64 < 0) continue; // empty under the clip
-                    q64 += edge < 2 ? qx : qy;
-                    if (best < 0 || (eastish ? q64 < best : q64 > best)) best = q64;
+                    long found = ExtremeLong(store.Kid(n, q), k - 1, cx0, cy0, cx1, cy1, edge);
+                    if (found < 0) continue; // empty under the clip
+                    found += edge < 2 ? qx : qy;
+                    if (best < 0 || (lowest ? found < best : found > best)) best = found;
                 }
                 // A hit in the near pass ends the search, since far quadrants can't beat it. The
                 // far pass runs only when every near quadrant is empty under the clip.
@@ -508,7 +507,7 @@ namespace MellaVel
                 return new CellBox(origin + edges[0], origin + edges[2] + 1,
                                    origin + edges[1], origin + edges[3] + 1);
             }
-            BigInteger half = -(BigInteger.One << level - 1);
+            BigInteger corner = -(BigInteger.One << level - 1);
             var found = new BigInteger[4];
             for (int edge = 0; edge < 4; edge++)
             {
@@ -518,8 +517,8 @@ namespace MellaVel
             }
             _edgeMemo.Clear();
             _edgeMemoBig.Clear();
-            return new CellBox(half + found[0], half + found[2] + 1,
-                               half + found[1], half + found[3] + 1);
+            return new CellBox(corner + found[0], corner + found[2] + 1,
+                               corner + found[1], corner + found[3] + 1);
         }
 
         // The extreme live cell of a non-empty node along edge, relative to its origin;
@@ -530,7 +529,7 @@ namespace MellaVel
             // caller clears _edgeMemo before moving to the next edge.
             if (_edgeMemo.TryGetValue(n, out long cached)) return cached;
             MultiStateStore store = _store;
-            bool eastish = edge == 0 || edge == 2;
+            bool lowest = edge == 0 || edge == 2;
             long result;
             if (k == 1) result = LeafEdge(store.States(n), edge);
             else
@@ -546,13 +545,13 @@ namespace MellaVel
                     long qp = EdgeLong(child, k - 1, edge);
                     // The first non-empty quadrant seeds pos, and later ones keep the minimum or
                     // maximum.
-                    pos = !found ? qp : (eastish ? Math.Min(pos, qp) : Math.Max(pos, qp));
+                    pos = !found ? qp : (lowest ? Math.Min(pos, qp) : Math.Max(pos, qp));
                     found = true;
                 }
                 // For a maximum edge the near quadrants are the right or lower ones, so half is
                 // added. Example: k = 3, edge 1, with the farthest cell at column 2 of quadrant 1,
                 // gives 2 + 4 = 6.
-                if (found) result = pos + (eastish ? 0 : half);
+                if (found) result = pos + (lowest ? 0 : half);
                 else
                 {
                     foreach (int q in EdgeFar[edge])
@@ -560,12 +559,12 @@ namespace MellaVel
                         int child = store.Kid(n, q);
                         if (child == empty) continue;
                         long qp = EdgeLong(child, k - 1, edge);
-                        pos = !found ? qp : (eastish ? Math.Min(pos, qp) : Math.Max(pos, qp));
+                        pos = !found ? qp : (lowest ? Math.Min(pos, qp) : Math.Max(pos, qp));
                         found = true;
                     }
                     // The far quadrants sit at offset half for minimum edges and at 0 for maximum
                     // edges. Found is true here because callers pass only non-empty nodes.
-                    result = pos + (eastish ? half : 0);
+                    result = pos + (lowest ? half : 0);
                 }
             }
             _edgeMemo[n] = result;
@@ -575,7 +574,7 @@ namespace MellaVel
         // The extreme live slot of a packed leaf along edge, or -1 when it is empty.
         static int LeafEdge(int states, int edge)
         {
-            bool eastish = edge == 0 || edge == 2;
+            bool lowest = edge == 0 || edge == 2;
             int best = -1;
             for (int slot = 0; slot < 4; slot++)
             {
@@ -583,7 +582,7 @@ namespace MellaVel
                 // slot & 1 is the column and slot >> 1 the row, matching the leaf packing slot = 2
                 // * row + column.
                 int pos = edge < 2 ? slot & 1 : slot >> 1;
-                if (best < 0 || (eastish ? pos < best : pos > best)) best = pos;
+                if (best < 0 || (lowest ? pos < best : pos > best)) best = pos;
             }
             return best;
         }
@@ -594,7 +593,7 @@ namespace MellaVel
             if (k <= 62) return EdgeLong(n, k, edge); // the long path
             if (_edgeMemoBig.TryGetValue(n, out BigInteger cached)) return cached;
             MultiStateStore store = _store;
-            bool eastish = edge == 0 || edge == 2;
+            bool lowest = edge == 0 || edge == 2;
             var pending = new Stack<(int n, int k)>();
             pending.Push((n, k));
             while (pending.Count > 0)
@@ -629,14 +628,14 @@ namespace MellaVel
                     if (child == empty) continue;
                     BigInteger qp = nk - 1 <= 62
                         ? EdgeLong(child, nk - 1, edge) : _edgeMemoBig[child];
-                    pos = !found ? qp : (eastish ? BigInteger.Min(pos, qp) : BigInteger.Max(pos, qp));
+                    pos = !found ? qp : (lowest ? BigInteger.Min(pos, qp) : BigInteger.Max(pos, qp));
                     found = true;
                 }
                 BigInteger half = BigInteger.One << nk - 1;
                 // This applies the same offset rule as EdgeLong: half is added for near quadrants
                 // on a maximum edge and for far quadrants on a minimum edge.
-                _edgeMemoBig[nn] = near ? (eastish ? pos : pos + half)
-                                        : (eastish ? pos + half : pos);
+                _edgeMemoBig[nn] = near ? (lowest ? pos : pos + half)
+                                        : (lowest ? pos + half : pos);
                 pending.Pop();
             }
             return _edgeMemoBig[n];
@@ -927,13 +926,13 @@ namespace MellaVel
             HashLife.CheckBox(x, y, x, y);
             Contain(x, y - 1, x, y - 1);
             OpenWindow();
-            for (int row = 0; row < _windowCount; row++)
+            for (int w = 0; w < _windowCount; w++)
             {
                 long windowSize = 1L << _windowLevel;
-                long rx = x - _windowX[row];
-                long ry = (y - 1) - _windowY[row];
+                long rx = x - _windowX[w];
+                long ry = (y - 1) - _windowY[w];
                 if (rx < 0 || rx >= windowSize || ry < 0 || ry >= windowSize) continue;
-                _windowNode[row] = SetIn(_windowNode[row], _windowLevel, rx, ry, state);
+                _windowNode[w] = SetIn(_windowNode[w], _windowLevel, rx, ry, state);
             }
             CloseWindow();
         }
@@ -969,9 +968,9 @@ namespace MellaVel
                 Contain(_rx0, _ry0, _rx1, _ry1);
                 OpenWindow();
                 var memo = new Dictionary<int, int>();
-                for (int row = 0; row < _windowCount; row++)
-                    if (MaxStateIn(_windowNode[row], _windowLevel,
-                                   _windowX[row], _windowY[row], memo) > 1)
+                for (int w = 0; w < _windowCount; w++)
+                    if (MaxStateIn(_windowNode[w], _windowLevel,
+                                   _windowX[w], _windowY[w], memo) > 1)
                         throw new ArgumentException(string.Format(
                             "paste mode {0} needs the rectangle it lands on to hold states 0 and 1 "
                                 + "only", mode), nameof(cells));
@@ -1000,13 +999,13 @@ namespace MellaVel
                 }
             }
             var blocks = new Dictionary<long, int>();
-            for (int gz = 0; gz < bh; gz++)
+            for (int gy = 0; gy < bh; gy++)
                 for (int gx = 0; gx < bw; gx++)
                 {
-                    int leaf = leaves[(long)gz * bw + gx];
+                    int leaf = leaves[(long)gy * bw + gx];
                     // All-zero blocks are left out. PasteIn reads a missing block as 0, which
                     // still clears cells in Copy and And modes.
-                    if (leaf != 0) blocks[HashLife.BlockKey(bx + gx, by + gz)] = leaf;
+                    if (leaf != 0) blocks[HashLife.BlockKey(bx + gx, by + gy)] = leaf;
                 }
             PasteBlocks(blocks, x0, y0, x + width - 1, y0 + height - 1, mode);
         }
@@ -1042,9 +1041,9 @@ namespace MellaVel
             SetBounds(x0, y0 - 1, x1, y1 - 1);
             Contain(_rx0, _ry0, _rx1, _ry1);
             OpenWindow();
-            for (int row = 0; row < _windowCount; row++)
-                _windowNode[row] = ClearIn(_windowNode[row], _windowLevel,
-                                           _windowX[row], _windowY[row]);
+            for (int w = 0; w < _windowCount; w++)
+                _windowNode[w] = ClearIn(_windowNode[w], _windowLevel,
+                                         _windowX[w], _windowY[w]);
             CloseWindow();
         }
 
@@ -1054,9 +1053,9 @@ namespace MellaVel
             CheckEditRect(x0, y0, x1, y1);
             SetBounds(x0, y0 - 1, x1, y1 - 1);
             OpenWindow();
-            for (int row = 0; row < _windowCount; row++)
-                _windowNode[row] = KeepIn(_windowNode[row], _windowLevel,
-                                          _windowX[row], _windowY[row]);
+            for (int w = 0; w < _windowCount; w++)
+                _windowNode[w] = KeepIn(_windowNode[w], _windowLevel,
+                                        _windowX[w], _windowY[w]);
             MultiStateStore store = _store;
             // With four windows, the new root is built from them alone. Everything outside them
             // lies outside the rectangle and is dropped, and Level falls to 32.
@@ -1112,8 +1111,8 @@ namespace MellaVel
         public void Clear()
         {
             // An empty universe starts back at level 2, the smallest level the store keeps.
-            _store.Root = _store.Empty(2);
-            _store.Level = 2;
+            _store.Root = _store.Empty(MinLevel);
+            _store.Level = MinLevel;
             _version++;
         }
 
@@ -1187,7 +1186,7 @@ namespace MellaVel
             var (baseRoot, baseLevel) = Minimal();
             long baseNew = CountNew(baseRoot, baseLevel, seen);
             var perSnapshot = new long[list.Count];
-            long best = 0;
+            long total = 0;
             for (int i = 0; i < list.Count; i++)
             {
                 HashLifeSnapshot snapshot = list[i];
@@ -1195,10 +1194,10 @@ namespace MellaVel
                 if (snapshot.Released) continue;
                 var (root, level) = Minimal(snapshot.RootNode, snapshot.Level);
                 perSnapshot[i] = CountNew(root, level, seen);
-                best += perSnapshot[i];
+                total += perSnapshot[i];
             }
             // The byte estimate uses the same 40 bytes a node as MemoryUsed and MaxNodesFor.
-            return new SnapshotFootprint(baseNew, perSnapshot, best, best * 40);
+            return new SnapshotFootprint(baseNew, perSnapshot, total, total * 40);
         }
 
         long CountNew(int root, int level, HashSet<int> seen)
@@ -1304,7 +1303,7 @@ namespace MellaVel
             MultiStateStore store = _store;
             int savedRoot = store.Root, savedLevel = store.Level;
             BigInteger savedGeneration = Generation;
-            store.Root = store.Empty(2); store.Level = 2;
+            store.Root = store.Empty(MinLevel); store.Level = MinLevel;
             // The version is bumped on the way in and on the way out, so no cached count from
             // either tree survives.
             _version++;
@@ -1368,8 +1367,8 @@ namespace MellaVel
         internal void CollectLeaves(List<(long nx, long ny, int state)> leaves)
         {
             OpenWindow();
-            for (int row = 0; row < _windowCount; row++)
-                CollectLeavesIn(_windowNode[row], _windowLevel, _windowX[row], _windowY[row], leaves);
+            for (int w = 0; w < _windowCount; w++)
+                CollectLeavesIn(_windowNode[w], _windowLevel, _windowX[w], _windowY[w], leaves);
         }
 
         void CollectLeavesIn(int n, int k, long nx, long ny, List<(long nx, long ny, int state)> leaves)
@@ -1417,9 +1416,9 @@ namespace MellaVel
             _blocks = blocks;
             _tiers = tiers;
             _mode = mode;
-            for (int row = 0; row < _windowCount; row++)
-                _windowNode[row] = PasteIn(_windowNode[row], _windowLevel,
-                                           _windowX[row], _windowY[row]);
+            for (int w = 0; w < _windowCount; w++)
+                _windowNode[w] = PasteIn(_windowNode[w], _windowLevel,
+                                         _windowX[w], _windowY[w]);
             _blocks = null;
             _tiers = null;
             CloseWindow();
@@ -1611,8 +1610,7 @@ namespace MellaVel
                 _blocks.TryGetValue(HashLife.BlockKey(nx >> 1, ny >> 1), out int block);
                 int mask = ByteMasks[LeafCells(nx, ny)];
                 int merged;
-                HashLifePasteMode mode = _mode;
-                switch (mode)
+                switch (_mode)
                 {
                     // Blocks hold only cells from inside the pasted rectangle, so block needs no
                     // masking here.
@@ -1681,10 +1679,10 @@ namespace MellaVel
                 string.Format("({0}, {1})..({2}, {3}) holds more cells than one array can", x0, y0, x1, y1));
             var cells = new byte[(int)(bw * bh)];
             int level = _store.Level;
-            BigInteger half = -(BigInteger.One << level - 1);
+            BigInteger origin = -(BigInteger.One << level - 1);
             // The node's origin is given relative to the box's corner, and y0 becomes a tree row
             // first.
-            ExtractBig(_store.Root, level, half - x0, half - (y0 - 1), (long)bw, (long)bh, cells);
+            ExtractBig(_store.Root, level, origin - x0, origin - (y0 - 1), (long)bw, (long)bh, cells);
             return cells;
         }
 
@@ -1919,11 +1917,11 @@ namespace MellaVel
             else WindowsOf(detourNode, equalLevel, outer);
             OpenWindow();
             SetBounds(x0, y0 - 1, x1, y1 - 1);
-            for (int row = 0; row < 4; row++)
+            for (int w = 0; w < 4; w++)
             {
                 // SpliceIn takes its first argument inside the bounds and its second outside them.
-                _windowNode[row] = SpliceIn(outer[row], _windowNode[row],
-                    WindowLevel, _windowX[row], _windowY[row]);
+                _windowNode[w] = SpliceIn(outer[w], _windowNode[w],
+                    WindowLevel, _windowX[w], _windowY[w]);
             }
             CloseWindow();
         }
@@ -2100,8 +2098,8 @@ namespace MellaVel
 
         byte[] _frame = Array.Empty<byte>();
         int _frameWidth, _frameHeight;
-        int _fs, _fp;
-        long _fox, _foy, _ftw, _fth;
+        int _pixelLevel, _magnify;
+        long _offsetX, _offsetY, _cellsWide, _cellsHigh;
         bool _fDensity;
         HashLife.Coord _cx, _cy;
         byte[] _coordBytesX = new byte[16];
@@ -2132,28 +2130,28 @@ namespace MellaVel
             if (view.Mag < 0)
             {
                 // Zoomed out: one pixel per 2^-Mag cells.
-                _fs = -view.Mag;
-                _fp = 0;
-                _fox = _foy = 0;
+                _pixelLevel = -view.Mag;
+                _magnify = 0;
+                _offsetX = _offsetY = 0;
                 _cx.Set(view.X, 0, ref _coordBytesX);
                 _cy.Set(view.Y, 0, ref _coordBytesY);
-                _ftw = width;
-                _fth = height;
+                _cellsWide = width;
+                _cellsHigh = height;
             }
             else
             {
                 // Zoomed in: 2^Mag pixels per cell.
-                _fs = 0;
-                _fp = view.Mag;
-                _cx.Set(view.X, _fp, ref _coordBytesX);
-                _cy.Set(view.Y, _fp, ref _coordBytesY);
-                _fox = _cx.DroppedBits;
-                _foy = _cy.DroppedBits;
+                _pixelLevel = 0;
+                _magnify = view.Mag;
+                _cx.Set(view.X, _magnify, ref _coordBytesX);
+                _cy.Set(view.Y, _magnify, ref _coordBytesY);
+                _offsetX = _cx.DroppedBits;
+                _offsetY = _cy.DroppedBits;
                 // This is the number of cells across, counted from the first partly shown cell. +
-                // binds tighter than >>. Example: Mag 2 (4 pixels a cell), _fox = 3 and width 10
+                // binds tighter than >>. Example: Mag 2 (4 pixels a cell), _offsetX = 3 and width 10
                 // give (12 >> 2) + 1 = 4.
-                _ftw = (_fox + width - 1 >> _fp) + 1;
-                _fth = (_foy + height - 1 >> _fp) + 1;
+                _cellsWide = (_offsetX + width - 1 >> _magnify) + 1;
+                _cellsHigh = (_offsetY + height - 1 >> _magnify) + 1;
             }
             // The finally drops the reference to the caller's buffer, even when rendering throws.
             try
@@ -2181,19 +2179,19 @@ namespace MellaVel
             int level = store.Level;
             // The root is grown locally, and the store is left untouched, until its children span
             // at least one pixel. Example: Mag = -5 needs children of level 5 or more.
-            for (; level - 1 < _fs; level++) root = ExpandNode(root, level);
+            for (; level - 1 < _pixelLevel; level++) root = ExpandNode(root, level);
             int childLevel = level - 1;
-            // span is the children's size in log2 pixels. Above Phase2Bits, offsets are tracked
+            // span is the children's size in log2 pixels. Above PixelOffsetBits, offsets are tracked
             // through the view's quotient bits, as the constant's comment says.
-            int span = childLevel - _fs;
-            if (span > Phase2Bits)
+            int span = childLevel - _pixelLevel;
+            if (span > PixelOffsetBits)
             {
                 if (!_cx.TopQuotient(span, out int qx) || !_cy.TopQuotient(span, out int qy)) return;
                 for (int q = 0; q < 4; q++)
                 {
                     int relX = (q & 1) - 1 - qx;
                     int relY = (q >> 1) - 1 - qy;
-                    if (InTop(ref _cx, relX, span, _ftw) && InTop(ref _cy, relY, span, _fth))
+                    if (InTop(ref _cx, relX, span, _cellsWide) && InTop(ref _cy, relY, span, _cellsHigh))
                         VisitTop(store.Kid(root, q), childLevel, relX, relY);
                 }
                 return;
@@ -2208,7 +2206,7 @@ namespace MellaVel
             {
                 long ox = ((q & 1) - 1) * size - _cx.Value;
                 long oy = ((q >> 1) - 1) * size - _cy.Value;
-                if (ox < _ftw && ox + size > 0 && oy < _fth && oy + size > 0)
+                if (ox < _cellsWide && ox + size > 0 && oy < _cellsHigh && oy + size > 0)
                     VisitNear(store.Kid(root, q), childLevel, ox, oy);
             }
         }
@@ -2233,7 +2231,7 @@ namespace MellaVel
                 if (node == store.Empty(level)) continue;
                 // d is the child's span in log2 pixels. bitX and bitY are the view's quotient bits
                 // at that depth.
-                int d = level - _fs - 1;
+                int d = level - _pixelLevel - 1;
                 int bitX = _cx.Bit(d);
                 int bitY = _cy.Bit(d);
                 for (int q = 0; q < 4; q++)
@@ -2244,11 +2242,11 @@ namespace MellaVel
                     int childX = 2 * rx + (q & 1) - bitX;
                     int childY = 2 * ry + (q >> 1) - bitY;
                     int child = store.Kid(node, q);
-                    // Once the span fits in Phase2Bits, the child's offset fits a long and drawing
+                    // Once the span fits in PixelOffsetBits, the child's offset fits a long and drawing
                     // goes on in VisitNear.
-                    if (d > Phase2Bits)
+                    if (d > PixelOffsetBits)
                     {
-                        if (InTop(ref _cx, childX, d, _ftw) && InTop(ref _cy, childY, d, _fth))
+                        if (InTop(ref _cx, childX, d, _cellsWide) && InTop(ref _cy, childY, d, _cellsHigh))
                             PushTop(ref sp, child, level - 1, childX, childY);
                     }
                     else
@@ -2256,7 +2254,7 @@ namespace MellaVel
                         long size = 1L << d;
                         long ox = childX * size - _cx.Low(d);
                         long oy = childY * size - _cy.Low(d);
-                        if (ox < _ftw && ox + size > 0 && oy < _fth && oy + size > 0)
+                        if (ox < _cellsWide && ox + size > 0 && oy < _cellsHigh && oy + size > 0)
                             VisitNear(child, level - 1, ox, oy);
                     }
                 }
@@ -2280,7 +2278,7 @@ namespace MellaVel
             if (n == store.Empty(m)) return;
             // A node exactly one pixel wide is drawn by the store's Shown or Density. Empty nodes
             // were skipped above, so they leave the cleared 0.
-            if (m == _fs)
+            if (m == _pixelLevel)
             {
                 _frame[oy * _frameWidth + ox] = _fDensity ? store.Density(n, m) : (byte)store.Shown(n, m);
                 return;
@@ -2290,24 +2288,24 @@ namespace MellaVel
                 LeafPixels(store.States(n), ox, oy);
                 return;
             }
-            // half is in pixel units when zoomed out and in cell units when zoomed in, where _fs
+            // half is in pixel units when zoomed out and in cell units when zoomed in, where _pixelLevel
             // is 0.
-            long half = 1L << m - _fs - 1;
+            long half = 1L << m - _pixelLevel - 1;
             for (int q = 0; q < 4; q++)
             {
                 long qx = ox + ((q & 1) != 0 ? half : 0);
                 long qy = oy + ((q & 2) != 0 ? half : 0);
-                if (qx < _ftw && qx + half > 0 && qy < _fth && qy + half > 0)
+                if (qx < _cellsWide && qx + half > 0 && qy < _cellsHigh && qy + half > 0)
                     VisitNear(store.Kid(n, q), m - 1, qx, qy);
             }
         }
 
-        // Paints a leaf's live cells as 2^_fp-pixel squares.
+        // Paints a leaf's live cells as 2^_magnify-pixel squares.
         void LeafPixels(int states, long ox, long oy)
         {
             byte[] frame = _frame;
             int width = _frameWidth;
-            int p = _fp;
+            int p = _magnify;
             long size = 1L << p;
             for (int slot = 0; slot < 4; slot++)
             {
@@ -2315,16 +2313,16 @@ namespace MellaVel
                 if (state == 0) continue;
                 long cellX = ox + (slot & 1);
                 long cellY = oy + (slot >> 1);
-                if (cellX < 0 || cellX >= _ftw || cellY < 0 || cellY >= _fth) continue;
+                if (cellX < 0 || cellX >= _cellsWide || cellY < 0 || cellY >= _cellsHigh) continue;
                 // In Density mode a zoomed-in live cell of any state is drawn at full density,
                 // 255.
                 byte shown = _fDensity ? (byte)255 : (byte)state;
-                // Cell squares are clipped to the frame. _fox and _foy shift them by the view's
+                // Cell squares are clipped to the frame. _offsetX and _offsetY shift them by the view's
                 // offset below one cell.
-                long left = Math.Max((cellX << p) - _fox, 0);
-                long right = Math.Min((cellX << p) - _fox + size, width);
-                long top = Math.Max((cellY << p) - _foy, 0);
-                long bottom = Math.Min((cellY << p) - _foy + size, _frameHeight);
+                long left = Math.Max((cellX << p) - _offsetX, 0);
+                long right = Math.Min((cellX << p) - _offsetX + size, width);
+                long top = Math.Max((cellY << p) - _offsetY, 0);
+                long bottom = Math.Min((cellY << p) - _offsetY + size, _frameHeight);
                 for (long row = top; row < bottom; row++)
                     for (long col = left; col < right; col++)
                         frame[row * width + col] = shown;
