@@ -166,12 +166,12 @@ internal static class HashLifeConversion {
     var bits = 0UL;
     for (var q = 0; q < 4; q++) {
       var block = store.Kid(n, q);
-      var oddColumn = 4 * (q & 1);
-      var oddRow = 4 * (q >> 1);
+      var blockLeft = 4 * (q & 1);
+      var blockTop = 4 * (q >> 1);
       for (var r = 0; r < 4; r++) {
         var word = store.States(store.Kid(block, r));
-        var left = oddColumn + 2 * (r & 1);
-        var top = oddRow + 2 * (r >> 1);
+        var left = blockLeft + 2 * (r & 1);
+        var top = blockTop + 2 * (r >> 1);
         // Bytes 0-3 of a level-1 word are its 2x2 cells in row order, at offsets 0, 1, 8 and 9;
         // for q 3 and r 3 they land at bits 54, 55, 62 and 63.
         bits |= (ulong)(word & 1) << (8 * top + left)

@@ -76,13 +76,13 @@ internal static class HashLifeLeaves {
       var result = 0;
       for (var q = 0; q < 4; q++) {
         // the centre cell q of the window
-        var l = 1 + (q & 1);
-        var r = 1 + (q >> 1);
+        var x = 1 + (q & 1);
+        var y = 1 + (q >> 1);
         var n = 0;
         for (var dy = -1; dy <= 1; dy++) {
           for (var dx = -1; dx <= 1; dx++) {
             // Neighbour (dx, dy) lands at bit 4 - 3dy - dx: north-west 8, centre 4, south-east 0.
-            n |= ((index >> (r + dy) * 4 + (l + dx)) & 1) << (4 - 3 * dy - dx);
+            n |= ((index >> (y + dy) * 4 + (x + dx)) & 1) << (4 - 3 * dy - dx);
           }
         }
 
@@ -136,26 +136,26 @@ internal static class HashLifeLeaves {
     ushort[] one,
     ushort[] t,
     ushort[] t2) {
-    var w = Beside(na, nb);
-    var e = Beside(nc, nd);
-    var n = Above(na, nc);
-    var s = Above(nb, nd);
-    var c = Above(w, e);
-    // The nine centres tile cells 2-13 as a 3x3 grid of 4x4 blocks: ca cb cbb, then cn cc cs, then
-    // cd ce cf.
-    var ca = Center(na);
-    var cb = Center(w);
-    var cbb = Center(nb);
-    var cn = Center(n);
-    var cc = Center(c);
-    var cs = Center(s);
-    var cd = Center(nc);
-    var ce = Center(e);
-    var cf = Center(nd);
-    var p00 = Compose(ca, cb, cn, cc);
-    var p10 = Compose(cb, cbb, cc, cs);
-    var p01 = Compose(cn, cc, cd, ce);
-    var p11 = Compose(cc, cs, ce, cf);
+    var north = Beside(na, nb);
+    var south = Beside(nc, nd);
+    var west = Above(na, nc);
+    var east = Above(nb, nd);
+    var c = Above(north, south);
+    // The nine centres tile cells 2-13 as a 3x3 grid of 4x4 blocks: c00 c10 c20, then c01 c11 c21,
+    // then c02 c12 c22.
+    var c00 = Center(na);
+    var c10 = Center(north);
+    var c20 = Center(nb);
+    var c01 = Center(west);
+    var c11 = Center(c);
+    var c21 = Center(east);
+    var c02 = Center(nc);
+    var c12 = Center(south);
+    var c22 = Center(nd);
+    var p00 = Compose(c00, c10, c01, c11);
+    var p10 = Compose(c10, c20, c11, c21);
+    var p01 = Compose(c01, c11, c02, c12);
+    var p11 = Compose(c11, c21, c12, c22);
     // The four overlapping squares step to cells 4-11, the centre 8x8: one generation when j is
     // not 1, two when it is.
     return j != 1

@@ -349,7 +349,7 @@ internal sealed class HashLifeStore
         if ((_free < 0 && _used == _capacity) || (Guard && _live >= MaxNodes)) MakeRoom();
         int n;
         // Freed slots are reused first, last freed first.
-        if (_free >= 0) { n = _free; _free = Nodes[n * Stride + 4]; }
+        if (_free >= 0) { n = _free; _free = Nodes[n * Stride + Pop]; }
         else n = _used++;
         _live++;
         return n;
@@ -432,9 +432,9 @@ internal sealed class HashLifeStore
         {
             int b = n * Stride;
             // The Se slot tells free, leaf and interior nodes apart.
-            int level = nodes[b + 3];
-            if (level == FreeTag) continue;
-            uint h = level == LeafTag ? HashLeaf(nodes[b], nodes[b + 1]) : HashKids(nodes[b], nodes[b + 1], nodes[b + 2], level);
+            int se = nodes[b + Se];
+            if (se == FreeTag) continue;
+            uint h = se == LeafTag ? HashLeaf(nodes[b], nodes[b + 1]) : HashKids(nodes[b], nodes[b + 1], nodes[b + 2], se);
             int slot = (int)h & mask;
             while (table[slot] >= 0) slot = (slot + 1) & mask;
             table[slot] = n | Fingerprint(h);
@@ -458,9 +458,9 @@ internal sealed class HashLifeStore
         for (int n = 0; n < _used; n++)
         {
             int b = n * Stride;
-            int level = nodes[b + 3];
-            if (level == FreeTag) continue;
-            if (level == LeafTag)
+            int se = nodes[b + Se];
+            if (se == FreeTag) continue;
+            if (se == LeafTag)
             {
                 // A leaf's two-generation centre depends on the rule; its cell bits and counts do
                 // not.
@@ -854,13 +854,13 @@ internal sealed class HashLifeStore
     /// <summary>The density scale at one node — the closed form under <see cref="Density"/>.</summary>
     internal static byte DensityOf(long pop, int s)
     {
-        int half = 2 * s;
+        int shift = 2 * s;
         // For s ≤ 27, 255·pop ≤ 255·2^54 fits a long. Example: s = 3, pop = 1 gives (255 + 63) >>
         // 6 = 4. Only pop 0 gives density 0.
-        if (s <= 27) return (byte)((255 * pop + (1L << half) - 1) >> half);
+        if (s <= 27) return (byte)((255 * pop + (1L << shift) - 1) >> shift);
         // Above 27 the product would overflow, so the low drop bits are scaled separately: drop =
         // 2s − 8, e.g. 48 at s = 28.
-        int drop = half - 8;
+        int drop = shift - 8;
         long hi = pop >> drop, lo = (long)(255 * (ulong)(pop & ((1L << drop) - 1)));
         long scaled = 255 * hi + (lo >> drop);
 

@@ -185,7 +185,7 @@ internal sealed class MultiStateStore
                 int o = (id & IdMask) * Stride;
                 // A fingerprint match alone is not enough: an internal node whose north-west child
                 // id equals states would pass the second test, so the leaf tag is checked too.
-                if (nodes[o + 3] == LeafTag && nodes[o] == states)
+                if (nodes[o + Se] == LeafTag && nodes[o] == states)
                 {
                     return id & IdMask;
                 }
@@ -237,7 +237,7 @@ internal sealed class MultiStateStore
                 int o = (id & IdMask) * Stride;
                 // A leaf's south-east slot holds LeafTag, never a node id, so no leaf can match a
                 // child tuple.
-                if (nodes[o + 3] == se && nodes[o] == nw && nodes[o + 1] == ne && nodes[o + 2] == sw)
+                if (nodes[o + Se] == se && nodes[o] == nw && nodes[o + 1] == ne && nodes[o + 2] == sw)
                 {
                     return id & IdMask;
                 }
@@ -515,14 +515,14 @@ internal sealed class MultiStateStore
         int b = nodes[off + Ne];
         int cnode = nodes[off + Sw];
         int d = nodes[off + Se];
-        int ao = a * Stride;
-        int bo = b * Stride;
-        int co = cnode * Stride;
-        int @do = d * Stride;
-        int aNe = nodes[ao + Ne], aSw = nodes[ao + Sw], aSe = nodes[ao + Se];
-        int bNw = nodes[bo + Nw], bSw = nodes[bo + Sw], bSe = nodes[bo + Se];
-        int cNw = nodes[co + Nw], cNe = nodes[co + Ne], cSe = nodes[co + Se];
-        int dNw = nodes[@do + Nw], dNe = nodes[@do + Ne], dSw = nodes[@do + Sw];
+        int aOff = a * Stride;
+        int bOff = b * Stride;
+        int cOff = cnode * Stride;
+        int dOff = d * Stride;
+        int aNe = nodes[aOff + Ne], aSw = nodes[aOff + Sw], aSe = nodes[aOff + Se];
+        int bNw = nodes[bOff + Nw], bSw = nodes[bOff + Sw], bSe = nodes[bOff + Se];
+        int cNw = nodes[cOff + Nw], cNe = nodes[cOff + Ne], cSe = nodes[cOff + Se];
+        int dNw = nodes[dOff + Nw], dNe = nodes[dOff + Ne], dSw = nodes[dOff + Sw];
         int fk = k - 1;
         // Nine overlapping level k-1 nodes are each advanced 2^(k-3), then four of their centres
         // are advanced again, for 2^(k-2) in all; at k = 3 that is 1 + 1 = 2 generations.
@@ -573,43 +573,43 @@ internal sealed class MultiStateStore
         int b = nodes[off + Ne];
         int cnode = nodes[off + Sw];
         int d = nodes[off + Se];
-        int ao = a * Stride;
-        int bo = b * Stride;
-        int co = cnode * Stride;
-        int @do = d * Stride;
-        int pa = nodes[ao + Nw], pb = nodes[ao + Ne], pc = nodes[ao + Sw], pd = nodes[ao + Se];
-        int qa = nodes[bo + Nw], qb = nodes[bo + Ne], qc = nodes[bo + Sw], qd = nodes[bo + Se];
-        int ra = nodes[co + Nw], rb = nodes[co + Ne], rc = nodes[co + Sw], rd = nodes[co + Se];
-        int sa = nodes[@do + Nw], sb = nodes[@do + Ne], sc = nodes[@do + Sw], sd = nodes[@do + Se];
+        int aOff = a * Stride;
+        int bOff = b * Stride;
+        int cOff = cnode * Stride;
+        int dOff = d * Stride;
+        int pa = nodes[aOff + Nw], pb = nodes[aOff + Ne], pc = nodes[aOff + Sw], pd = nodes[aOff + Se];
+        int qa = nodes[bOff + Nw], qb = nodes[bOff + Ne], qc = nodes[bOff + Sw], qd = nodes[bOff + Se];
+        int ra = nodes[cOff + Nw], rb = nodes[cOff + Ne], rc = nodes[cOff + Sw], rd = nodes[cOff + Se];
+        int sa = nodes[dOff + Nw], sb = nodes[dOff + Ne], sc = nodes[dOff + Sw], sd = nodes[dOff + Se];
         int fk = k - 1;
         // These nine level k-2 centres take no time step, so all 2^j generations come from the
         // second round.
-        int na = Push(CenterOf(pa, pb, pc, pd, fk));
-        int nb = Push(CenterOf(pb, qa, pd, qc, fk));
-        int nc = Push(CenterOf(qa, qb, qc, qd, fk));
-        int nd = Push(CenterOf(pc, pd, ra, rb, fk));
-        int ne = Push(CenterOf(pd, qc, rb, sa, fk));
-        int nf = Push(CenterOf(qc, qd, sa, sb, fk));
-        int ng = Push(CenterOf(ra, rb, rc, rd, fk));
-        int nh = Push(CenterOf(rb, sa, rd, sc, fk));
-        int ni = Push(CenterOf(sa, sb, sc, sd, fk));
-        int nw = Push(Join(na, nb, nd, ne));
-        int ne_ = Push(Join(nb, nc, ne, nf));
-        int sw = Push(Join(nd, ne, ng, nh));
-        int se = Push(Join(ne, nf, nh, ni));
+        int nwCentre = Push(CenterOf(pa, pb, pc, pd, fk));
+        int north = Push(CenterOf(pb, qa, pd, qc, fk));
+        int neCentre = Push(CenterOf(qa, qb, qc, qd, fk));
+        int west = Push(CenterOf(pc, pd, ra, rb, fk));
+        int centre = Push(CenterOf(pd, qc, rb, sa, fk));
+        int east = Push(CenterOf(qc, qd, sa, sb, fk));
+        int swCentre = Push(CenterOf(ra, rb, rc, rd, fk));
+        int south = Push(CenterOf(rb, sa, rd, sc, fk));
+        int seCentre = Push(CenterOf(sa, sb, sc, sd, fk));
+        int nwQuad = Push(Join(nwCentre, north, west, centre));
+        int neQuad = Push(Join(north, neCentre, centre, east));
+        int swQuad = Push(Join(west, centre, swCentre, south));
+        int seQuad = Push(Join(centre, east, south, seCentre));
 
         int result;
         // Needs j <= k - 3. Each level down keeps j, and the recursion ends only where fk equals j
         // + 2. For k = 5 and j = 1, level 4 recurses and level 3 uses Full, which advances 2^1.
         if (fk == j + 2)
         {
-            result = Join(Full(nw, fk), Full(ne_, fk), Full(sw, fk), Full(se, fk));
+            result = Join(Full(nwQuad, fk), Full(neQuad, fk), Full(swQuad, fk), Full(seQuad, fk));
         }
         else
         {
             result = Join(
-                Stepped(nw, fk, j), Stepped(ne_, fk, j),
-                Stepped(sw, fk, j), Stepped(se, fk, j));
+                Stepped(nwQuad, fk, j), Stepped(neQuad, fk, j),
+                Stepped(swQuad, fk, j), Stepped(seQuad, fk, j));
         }
 
         _sp = sp;
@@ -644,7 +644,7 @@ internal sealed class MultiStateStore
     /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
     internal static int LeafPopulation(int states) => ((states & 0xFF) != 0 ? 1 : 0) + ((states & 0xFF00) != 0 ? 1 : 0)
-                                                    + ((states & 0xFF0000) != 0 ? 1 : 0) + ((states & -16777216) != 0 ? 1 : 0);
+                                                    + ((states & 0xFF0000) != 0 ? 1 : 0) + ((states & unchecked((int)0xFF000000)) != 0 ? 1 : 0);
 
     /// <summary>Population of a level-k node that fits in a long; exact for k up to about 31.</summary>
     internal long PopLong(int n, int k)
@@ -1052,13 +1052,13 @@ internal sealed class MultiStateStore
             }
             else
             {
-                int rc = nodes[off + Res];
-                if (rc >= 0 && nodes[rc * Stride + Se] == FreeTag)
+                int memo = nodes[off + Res];
+                if (memo >= 0 && nodes[memo * Stride + Se] == FreeTag)
                 {
                     nodes[off + Res] = -1;
                 }
-                rc = nodes[off + Slow];
-                if (rc >= 0 && nodes[rc * Stride + Se] == FreeTag)
+                memo = nodes[off + Slow];
+                if (memo >= 0 && nodes[memo * Stride + Se] == FreeTag)
                 {
                     nodes[off + Slow] = -1;
                     nodes[off + Info] &= ~TagMask;
