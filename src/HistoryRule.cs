@@ -21,7 +21,7 @@ public sealed class HistoryRule : StateRule
     {
         Rule = rule;
         // Indexed by the nine-bit window, laid out as neighborBits below.
-        _table = rule._TableArray();
+        _table = rule.TableArray();
         _near = History.NeighborBits(rule.Neighborhood);
     }
 
@@ -31,7 +31,7 @@ public sealed class HistoryRule : StateRule
     public override string Canonical => Rule.Canonical;
 
     /// <summary>Seven states: off, on, envelope, marked on, marked off, start on, and boundary.</summary>
-    public override int States => 7;
+    public override int States => History.States;
 
     /// <summary>Validated History over a counting rule; cached.</summary>
     public static HistoryRule For(LifeRule rule)

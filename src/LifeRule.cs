@@ -94,7 +94,7 @@ public sealed class LifeRule
     /// <summary>
     /// Returns the stored array itself, so writes reach this rule and its Base, which share it.
     /// </summary>
-    internal byte[] _TableArray() => _table;
+    internal byte[] TableArray() => _table;
 
     /// <summary>B0: dead cells come alive, so the background changes every
     /// generation.</summary>

@@ -166,8 +166,7 @@ namespace MellaVel
 
             if (!TryParse(text, out var rule, out var reason))
             {
-                throw new ArgumentException("invalid Larger than Life rule '" + text + "': " + reason + " ("
-                    + "spec/ltl.md" + ")");
+                throw new ArgumentException("invalid Larger than Life rule '" + text + "': " + reason + " (spec/ltl.md)");
             }
 
             return rule;
@@ -180,7 +179,7 @@ namespace MellaVel
             // PlaneReason gives a reason only when the text does parse; text that is not a Larger
             // than Life rule yields null.
             var reason = PlaneReason(text);
-            return reason == null ? null : reason + " (" + "spec/ltl.md" + ")";
+            return reason == null ? null : reason + " (spec/ltl.md)";
         }
 
         internal static string PlaneReason(string text)

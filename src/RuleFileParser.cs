@@ -347,7 +347,7 @@ internal static class RuleFileParser
                     throw new RuleFileException($"'{key}' is set twice", line);
                 if (key == "n_states")
                 {
-                    var states = Number(value, 256);
+                    var states = Number(value, RuleTable.MaxStates);
                     if (states < 2)
                         throw new RuleFileException("n_states is a whole number from 2 to 256", line);
                     // Stored at once, because variables and transitions check their states against
@@ -881,7 +881,7 @@ internal static class RuleFileParser
 
     // The memoized recursion behind the compiled tree: one call per (active list,
     // depth) pair.
-    private static (int Size, List<(int, int[])> Nodes, int Root) Compile(Table table)
+    private static (int Neighbors, List<(int, int[])> Nodes, int Root) Compile(Table table)
     {
         // Hexagonal rules use the eight-neighbor tree and oneDimensional rules the four-neighbor
         // one; cells outside the ring stay wildcards.
@@ -1011,7 +1011,7 @@ internal static class RuleFileParser
                 int number;
                 if (key == "num_states")
                 {
-                    number = Number(value, 256);
+                    number = Number(value, RuleTable.MaxStates);
                     if (number < 2) throw new RuleFileException("num_states is a whole number from 2 to 256", line);
                 }
                 else if (key == "num_neighbors")
@@ -1037,9 +1037,9 @@ internal static class RuleFileParser
                 if (nodes.Count == settings["num_nodes"])
                     throw new RuleFileException("the tree has more than num_nodes nodes", line);
                 var words = Words(text);
-                var fields = words.Count == states + 1;
-                foreach (var word in words) if (!IsDigits(word)) fields = false;
-                if (!fields)
+                var valid = words.Count == states + 1;
+                foreach (var word in words) if (!IsDigits(word)) valid = false;
+                if (!valid)
                     throw new RuleFileException(
                         $"a node is its level and {states} children, all whole numbers",
                         line);
@@ -1271,7 +1271,7 @@ internal static class RuleFileParser
         // The header string, then the colors, then the pixel rows.
         var rows = 1 + colors + height;
 
-        var key = new List<(string, string)>();
+        var palette = new List<(string, string)>();
         var keys = new HashSet<string>(StringComparer.Ordinal);
         // Math.Min lets a short set report its first bad color or row at that row's own line
         // before the count check below.
@@ -1297,7 +1297,7 @@ internal static class RuleFileParser
             else throw new RuleFileException(
                 "an XPM color is a key, 'c' and #RRGGBB or None", colorLine);
             keys.Add(keyText);
-            key.Add((keyText, rgb));
+            palette.Add((keyText, rgb));
         }
 
         var pixels = new List<string>();
@@ -1319,7 +1319,7 @@ internal static class RuleFileParser
                 $"the XPM set has {strings.Count} strings, not {rows}", line);
         // The whole set is checked first, so a malformed set is an error even at a width that is
         // then dropped.
-        return size == 7 || size == 15 || size == 31 ? new RuleIconSet(size, key, pixels) : null;
+        return size == 7 || size == 15 || size == 31 ? new RuleIconSet(size, palette, pixels) : null;
     }
 
     // The file's recognized sections, each once (a table or a tree, not both); other
@@ -1378,8 +1378,7 @@ internal static class RuleFileParser
         int states, neighbors;
         if (table != null)
         {
-            var (size, built, builtRoot) = Compile(table);
-            neighbors = size;
+            (neighbors, var built, var builtRoot) = Compile(table);
             nodes = CanonicalTree(built, builtRoot);
             states = table.States;
             neighborhood = table.Neighborhood;

@@ -135,7 +135,7 @@ namespace MellaVel
             var table = compiled.Table;
             // The loop stops at the first disagreement. For example, B3a/S23 fails, because dead
             // cells with three live neighbors are born only in the a arrangement.
-            for (var index = 0; index < 512 && expressible; index++)
+            for (var index = 0; index < LifeRule.TableSize && expressible; index++)
             {
                 var self = (index & Center) != 0 ? 1 : 0;
                 var count = PopCount(index & Neighbors);
@@ -236,7 +236,7 @@ namespace MellaVel
         private static LifeRule WithVariant(LifeRule rule, RuleVariant variant)
             => variant == RuleVariant.None
                 ? rule
-                : new LifeRule(rule.Canonical + variant, rule.Neighborhood, rule._TableArray(), variant);
+                : new LifeRule(rule.Canonical + variant, rule.Neighborhood, rule.TableArray(), variant);
 
         private static LifeRule? Build(string text, out string reason)
         {
@@ -409,7 +409,7 @@ namespace MellaVel
             RuleNeighborhood neighborhood, out string reason)
         {
             reason = "";
-            var classes = neighborhood switch
+            var neighbors = neighborhood switch
             {
                 RuleNeighborhood.Hexagonal => 6,
                 RuleNeighborhood.VonNeumann => 4,
@@ -420,9 +420,9 @@ namespace MellaVel
             {
                 // Groups only reads digits 0 to 8, so a Moore count never exceeds 8 and Name is
                 // only reached for the other two neighborhoods.
-                if (count > classes)
+                if (count > neighbors)
                 {
-                    reason = $"the {Name(neighborhood)} neighborhood has {classes} neighbors";
+                    reason = $"the {Name(neighborhood)} neighborhood has {neighbors} neighbors";
                     return null;
                 }
                 if (neighborhood != RuleNeighborhood.Moore)
@@ -435,28 +435,28 @@ namespace MellaVel
                     keys.Add((count, Whole));
                     continue;
                 }
-                var class_ = LettersOf[count];
+                var classes = LettersOf[count];
                 if (letters.Length == 0)
                 {
                     // Counts 0 and 8 each have a single arrangement, which is stored under Whole.
-                    if (class_.Length == 0)
+                    if (classes.Length == 0)
                     {
                         keys.Add((count, Whole));
                     }
-                    foreach (var letter in class_)
+                    foreach (var letter in classes)
                     {
                         keys.Add((count, letter));
                     }
                     continue;
                 }
-                if (class_.Length == 0)
+                if (classes.Length == 0)
                 {
                     reason = $"{count} takes no letters";
                     return null;
                 }
                 foreach (var letter in letters)
                 {
-                    if (class_.IndexOf(letter) < 0)
+                    if (classes.IndexOf(letter) < 0)
                     {
                         reason = $"{letter} is not a letter class of {count}";
                         return null;
@@ -464,7 +464,7 @@ namespace MellaVel
                 }
                 // A letter is kept when being listed differs from '-'. "3-a" keeps every class of
                 // 3 but a, and "3a3-a" adds up to all of 3.
-                foreach (var letter in class_)
+                foreach (var letter in classes)
                 {
                     if (letters.IndexOf(letter) >= 0 != unless)
                     {
@@ -509,9 +509,9 @@ namespace MellaVel
                 // Sorting makes the name independent of input order and of HashSet enumeration
                 // order.
                 listed.Sort();
-                var class_ = LettersOf[count];
+                var classes = LettersOf[count];
                 var digit = (char)('0' + count);
-                if (neighborhood != RuleNeighborhood.Moore || listed.Count == 0 || listed.Count == class_.Length)
+                if (neighborhood != RuleNeighborhood.Moore || listed.Count == 0 || listed.Count == classes.Length)
                 {
                     sb.Append(digit);
                     continue;
@@ -522,7 +522,7 @@ namespace MellaVel
                     direct.Append(letter);
                 }
                 var negated = new StringBuilder().Append(digit).Append('-');
-                foreach (var letter in class_)
+                foreach (var letter in classes)
                 {
                     if (!listed.Contains(letter))
                     {
@@ -540,26 +540,26 @@ namespace MellaVel
             HashSet<(int Count, char Letter)> born, HashSet<(int Count, char Letter)> stays,
             RuleNeighborhood neighborhood)
         {
-            var table = new byte[512];
+            var table = new byte[LifeRule.TableSize];
             if (neighborhood != RuleNeighborhood.Moore)
             {
                 // Outer-totalistic: the rule depends on the alive-neighbor count alone.
-                var classes = neighborhood == RuleNeighborhood.Hexagonal ? 0b110_101_011 : 0b010_101_010;
-                var born_ = new bool[9];
-                var stays_ = new bool[9];
+                var cells = neighborhood == RuleNeighborhood.Hexagonal ? 0b110_101_011 : 0b010_101_010;
+                var bornCount = new bool[9];
+                var staysCount = new bool[9];
                 foreach (var key in born)
                 {
-                    born_[key.Item1] = true;
+                    bornCount[key.Item1] = true;
                 }
                 foreach (var key in stays)
                 {
-                    stays_[key.Item1] = true;
+                    staysCount[key.Item1] = true;
                 }
-                for (var index = 0; index < 512; index++)
+                for (var index = 0; index < LifeRule.TableSize; index++)
                 {
                     // Side caps each count at the neighborhood's size, so the count stays within
                     // the nine entries.
-                    table[index] = ((index & Center) != 0 ? stays_ : born_)[PopCount(index & classes)]
+                    table[index] = ((index & Center) != 0 ? staysCount : bornCount)[PopCount(index & cells)]
                         ? (byte)1
                         : (byte)0;
                 }
@@ -567,8 +567,8 @@ namespace MellaVel
             }
             // Indexed by the eight-neighbor mask alone, with the middle bit always clear. Every
             // Moore key is in Classes, since Side only takes letters from LettersOf.
-            var bornIndex = new bool[512];
-            var staysIndex = new bool[512];
+            var bornIndex = new bool[LifeRule.TableSize];
+            var staysIndex = new bool[LifeRule.TableSize];
             foreach (var key in born)
             {
                 foreach (var index in Classes[key])
@@ -583,7 +583,7 @@ namespace MellaVel
                     staysIndex[index] = true;
                 }
             }
-            for (var index = 0; index < 512; index++)
+            for (var index = 0; index < LifeRule.TableSize; index++)
             {
                 table[index] = ((index & Center) != 0 ? staysIndex : bornIndex)[index & Neighbors]
                     ? (byte)1
@@ -680,8 +680,8 @@ namespace MellaVel
                 bits[b] = (byte)(indices[b / 6] >> (5 - (b % 6)) & 1);
             }
             // Every 3x3 pattern reads the payload bit of the cells its neighborhood uses.
-            var table = new byte[512];
-            for (var pattern = 0; pattern < 512; pattern++)
+            var table = new byte[LifeRule.TableSize];
+            for (var pattern = 0; pattern < LifeRule.TableSize; pattern++)
             {
                 table[pattern] = bits[Project(pattern, neighborhood)];
             }
@@ -720,7 +720,7 @@ namespace MellaVel
             var lettersOf = new string[9];
             for (var count = 0; count <= 8; count++)
             {
-                var class_ = new List<char>();
+                var letters = new List<char>();
                 // Counts 5 to 7 take the letters of counts 3 to 1, and count 4 has its own
                 // thirteen; 0 and 8 get none.
                 var half = Math.Min(count, 8 - count);
@@ -728,11 +728,11 @@ namespace MellaVel
                 {
                     if (weight == half && count != 0 && count != 8)
                     {
-                        class_.Add(letter);
+                        letters.Add(letter);
                     }
                 }
-                class_.Sort();
-                lettersOf[count] = new string(class_.ToArray());
+                letters.Sort();
+                lettersOf[count] = new string(letters.ToArray());
             }
             return lettersOf;
         }
@@ -743,7 +743,7 @@ namespace MellaVel
             // Counts 0 and 8 have only the empty mask and the full mask.
             var classes = new Dictionary<(int, char), int[]>
             {
-                { (0, Whole), new[] { 0 } }, { (8, Whole), new[] { 0b111_101_111 } },
+                { (0, Whole), new[] { 0 } }, { (8, Whole), new[] { Neighbors } },
             };
             foreach (var (count, letter, cells) in Representatives)
             {

@@ -49,7 +49,7 @@ public static class RuleTables
     /// <summary>Lower-cases an ASCII capital; any other character is returned unchanged.</summary>
     private static char AsciiLower(char c) => c is >= 'A' and <= 'Z' ? (char)(c + 32) : c;
 
-    /// <summary>Reads a bundled starter file embedded in the Core assembly (spec/ruletable.md).</summary>
+    /// <summary>Reads a bundled starter file embedded in the assembly (spec/ruletable.md).</summary>
     private static string Resource(string file)
     {
         using Stream stream = typeof(RuleTables).Assembly.GetManifestResourceStream("MellaVel.Rules." + file)
@@ -132,23 +132,23 @@ public static class RuleTables
         }
         else
         {
-            int h = 0;
+            int line = 0;
             // Blank and '#' lines, then the header if it parses, come before the body.
-            while (h < stripped.Length && (stripped[h].Length == 0 || stripped[h].StartsWith("#", StringComparison.Ordinal)))
+            while (line < stripped.Length && (stripped[line].Length == 0 || stripped[line].StartsWith("#", StringComparison.Ordinal)))
             {
-                h++;
+                line++;
             }
-            if (h < stripped.Length && Patterns.TryParseHeader(stripped[h], out _, out _, out _))
+            if (line < stripped.Length && Patterns.TryParseHeader(stripped[line], out _, out _, out _))
             {
-                h++;
+                line++;
             }
             // The body ends at the first raw line holding '!'. With no '!' the start lands past
             // the last line and the result is null.
-            while (h < lines.Count && lines[h].IndexOf('!') < 0)
+            while (line < lines.Count && lines[line].IndexOf('!') < 0)
             {
-                h++;
+                line++;
             }
-            start = h + 1;
+            start = line + 1;
         }
         for (int i = start; i < stripped.Length; i++)
         {
@@ -177,11 +177,11 @@ public static class RuleTables
             throw new ArgumentNullException(nameof(rule));
         }
         // The rule must begin on its own line, since Embedded looks for @RULE at a line's start.
-        string cut = rle.EndsWith("\n", StringComparison.Ordinal) ? rle : rle + "\n";
+        string prefix = rle.EndsWith("\n", StringComparison.Ordinal) ? rle : rle + "\n";
         // CRLF goes first: replacing lone CR first would turn each CRLF into two line feeds.
         string text = rule.Text.Replace("\r\n", "\n").Replace('\r', '\n');
         // Exactly one trailing line feed, added only when missing.
-        return cut + text + (text.EndsWith("\n", StringComparison.Ordinal) ? "" : "\n");
+        return prefix + text + (text.EndsWith("\n", StringComparison.Ordinal) ? "" : "\n");
     }
 }
 
