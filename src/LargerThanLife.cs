@@ -268,19 +268,19 @@ public sealed class LargerThanLife : IIndexedFrameSource, ISimulation, IRegionWo
         var rows = _halo.Rows;
         var stride = c + 1;
         var moore = _rule.Neighborhood == LtlNeighborhood.Moore;
-        // x counts halo rows here. Moore row x is written one row down and adds the row above it.
+        // Moore row haloRow is written one row down and adds the row above it.
         // Row 0 of the table is never written and keeps its zero from the allocation.
-        for (var x = 0; x < rows; x++)     // per halo row, not per cell
+        for (var haloRow = 0; haloRow < rows; haloRow++)     // per halo row, not per cell
         {
-            var current = moore ? (x + 1) * stride : x * stride;
-            var prior = x * stride;
+            var current = moore ? (haloRow + 1) * stride : haloRow * stride;
+            var prior = haloRow * stride;
             var across = 0;             // the live cells so far along this halo row
             sums[current] = 0;
-            for (var q = 0; q < c; q++)
+            for (var column = 0; column < c; column++)
             {
                 // Only state 1 counts as live. Dying states 2 and up add nothing.
-                across += src[x * c + q] == 1 ? 1 : 0;
-                sums[current + q + 1] = moore ? sums[prior + q + 1] + across : across;
+                across += src[haloRow * c + column] == 1 ? 1 : 0;
+                sums[current + column + 1] = moore ? sums[prior + column + 1] + across : across;
             }
         }
 
@@ -302,16 +302,16 @@ public sealed class LargerThanLife : IIndexedFrameSource, ISimulation, IRegionWo
                 throw GridRegion.Canceled(cancellationToken, Generation);
             for (var dx = 0; dx < w; dx++)
             {
-                int increment;
+                int count;
                 if (moore)
                 {
                     // Four lookups whatever the range: the block (x - r, ... x + r) with its corners.
-                    increment = sums[(dy + ext) * stride + dx + ext] - sums[dy * stride + dx + ext]
+                    count = sums[(dy + ext) * stride + dx + ext] - sums[dy * stride + dx + ext]
                               - sums[(dy + ext) * stride + dx] + sums[dy * stride + dx];
                 }
                 else
                 {
-                    increment = 0;
+                    count = 0;
                     for (var off = -r; off <= r; off++)
                     {
                         // A row at offset off counts the columns within span of the centre. With r
@@ -319,7 +319,7 @@ public sealed class LargerThanLife : IIndexedFrameSource, ISimulation, IRegionWo
                         // not exceed r, or the reads run into the next row.
                         var span = halfWidth[off + r];
                         var row = (dy + r + off) * stride + dx + r;
-                        increment += sums[row + span + 1] - sums[row - span];
+                        count += sums[row + span + 1] - sums[row - span];
                     }
                 }
 
@@ -327,19 +327,19 @@ public sealed class LargerThanLife : IIndexedFrameSource, ISimulation, IRegionWo
                 // The centre was counted in the sum, and only when it is live, so it is taken back
                 // out only then.
                 if (!middle && state == 1)
-                    increment -= 1;
+                    count -= 1;
 
-                byte next1;
+                byte nextState;
                 if (state == 0)
-                    next1 = (byte)(increment >= birthMin && increment <= birthMax ? 1 : 0);
+                    nextState = (byte)(count >= birthMin && count <= birthMax ? 1 : 0);
                 else if (state == 1)
-                    next1 = increment >= survivalMin && increment <= survivalMax
+                    nextState = count >= survivalMin && count <= survivalMax
                         ? (byte)1
                         : (byte)(states > 2 ? 2 : 0);      // a failed survivor starts dying, or with two states dies at once
                 else
-                    next1 = (byte)(state + 1 < states ? state + 1 : 0);
+                    nextState = (byte)(state + 1 < states ? state + 1 : 0);
 
-                next[dy * w + dx] = next1;
+                next[dy * w + dx] = nextState;
             }
         }
 

@@ -27,13 +27,13 @@ public static class Macrocell
 
     public const string Header = "[M2] (mellavel)";
 
-    public static HashLife Read(byte[] data, int maxMemoryMb = 500)
+    public static HashLife Read(byte[] data, int maxMemoryMb = HashLife.DefaultMaxMemoryMb)
     {
         if (data == null) throw new ArgumentNullException(nameof(data));
         return Read(PatternText.Decode(PatternText.Inflate(data)), maxMemoryMb);
     }
 
-    public static HashLife Read(string text, int maxMemoryMb = 500)
+    public static HashLife Read(string text, int maxMemoryMb = HashLife.DefaultMaxMemoryMb)
         => Parse(text ?? throw new ArgumentNullException(nameof(text)), maxMemoryMb).hash;
 
     internal static HashLife ReadWithMetadata(string text, int maxMemoryMb, out PatternMetadata metadata)
@@ -78,11 +78,11 @@ public static class Macrocell
         rule = nodes.Canonical;
         generation = built.Generation;
         metadata = built.Metadata;
-        long result = built.Values[built.Values.Count - 1];
+        long root = built.Values[built.Values.Count - 1];
         int level = built.Levels[built.Levels.Count - 1];
         // For levels 3 and up, the value is an index into Boxes. Below level 3 it is the raw
         // packed bits.
-        CellBox? box = level >= 3 ? nodes.Boxes[(int)result] : BitsBox((ulong)result);
+        CellBox? box = level >= 3 ? nodes.Boxes[(int)root] : BitsBox((ulong)root);
         // The root is centred: a level-N tree starts 2^(N-1) left of the
         // origin, and one row less above it.
         if (box == null) return null;
@@ -187,11 +187,11 @@ public static class Macrocell
         public long Join(long nw, long ne, long sw, long se, int level)
         {
             // Each son fills the quadrant its position names.
-            BigInteger ring = BigInteger.One << (level - 1);
+            BigInteger half = BigInteger.One << (level - 1);
             CellBox? box = Widen(null, Boxes[(int)nw], 0, 0);
-            box = Widen(box, Boxes[(int)ne], ring, 0);
-            box = Widen(box, Boxes[(int)sw], 0, ring);
-            box = Widen(box, Boxes[(int)se], ring, ring);
+            box = Widen(box, Boxes[(int)ne], half, 0);
+            box = Widen(box, Boxes[(int)sw], 0, half);
+            box = Widen(box, Boxes[(int)se], half, half);
             Boxes.Add(box);
             return Boxes.Count - 1;
         }
@@ -301,7 +301,7 @@ public static class Macrocell
             {
                 // The level is refused before the int cast, and a saturated long.MaxValue is
                 // refused here too.
-                if (level > 512)
+                if (level > HashLife.MaxLevel)
                     throw new FormatException($"line {number}: level {level} is past the deepest tree, level 512");
                 int deeper = (int)level;
                 long a = Child(values, levels, fields[1], deeper - 1, number, nodes);
@@ -462,7 +462,7 @@ public static class Macrocell
             }
             // An empty son is written as 0 and never visited. The reader maps 0 back to an empty
             // node of that level.
-            int verge = store.Empty(nodeLevel - 1);
+            int empty = store.Empty(nodeLevel - 1);
             if (emit)
             {
                 line.Clear();
@@ -470,7 +470,7 @@ public static class Macrocell
                 for (int q = 0; q < 4; q++)
                 {
                     int kid = store.Kid(node, q);
-                    line.Append(' ').Append((kid == verge ? 0 : index[kid]).ToString(CultureInfo.InvariantCulture));
+                    line.Append(' ').Append((kid == empty ? 0 : index[kid]).ToString(CultureInfo.InvariantCulture));
                 }
                 nodes.Add(line.ToString());
                 index[node] = nodes.Count;
@@ -483,7 +483,7 @@ public static class Macrocell
             for (int q = 3; q >= 0; q--)
             {
                 int kid = store.Kid(node, q);
-                if (kid != verge) pending.Push((kid, nodeLevel - 1, false));
+                if (kid != empty) pending.Push((kid, nodeLevel - 1, false));
             }
         }
         return index[root];
@@ -515,13 +515,13 @@ public static class Macrocell
 
     /// <summary>Reads a written timeline with the normalisation Read uses.</summary>
     public static MacrocellTimeline ReadTimeline(byte[] data,
-                                                 int maxMemoryMb = 500)
+                                                 int maxMemoryMb = HashLife.DefaultMaxMemoryMb)
     {
         if (data == null) throw new ArgumentNullException(nameof(data));
         return ReadTimeline(PatternText.Decode(PatternText.Inflate(data)), maxMemoryMb);
     }
 
-    public static MacrocellTimeline ReadTimeline(string text, int maxMemoryMb = 500)
+    public static MacrocellTimeline ReadTimeline(string text, int maxMemoryMb = HashLife.DefaultMaxMemoryMb)
     {
         if (text == null) throw new ArgumentNullException(nameof(text));
         var (hash, built) = Parse(text, maxMemoryMb);
@@ -589,7 +589,7 @@ public static class Macrocell
             int n = (int)nodes[k] - 1;
             var (node, storedLevel) = NormalizeRoot(store, parsed.Values[n], parsed.Levels[n]);
             // Frame k sits at first + k*step.
-            entries.Add((node, storedLevel, first + (BigInteger)k * step));
+            entries.Add((node, storedLevel, first + k * step));
         }
         return (step, entries);
     }
@@ -626,7 +626,7 @@ public static class Macrocell
                 // For b >= 2 that factor is at least 1, so a passing exponent is below 4096 and
                 // fits the int cast. For example, 2^12 gives 1*12 < 4096 and then 4096. Results
                 // still at or above 2^4096, such as 3^4095, are caught below.
-                if ((BigInteger)(BitLength(b) - 1) * exponent >= 4096)
+                if ((BitLength(b) - 1) * exponent >= 4096)
                     throw new FormatException(
                         $"line {number}: the step {text} is not below 2^4096");
                 result = BigInteger.Pow(b, (int)exponent);
@@ -665,7 +665,7 @@ public static class Macrocell
         var guess = BigInteger.One << (int)((BitLength(n) + e - 1) / e);
         while (true)
         {
-            var next = ((BigInteger)(e - 1) * guess + n / BigInteger.Pow(guess, e - 1)) / e;
+            var next = ((e - 1) * guess + n / BigInteger.Pow(guess, e - 1)) / e;
             if (next >= guess) return guess;
             guess = next;
         }

@@ -36,7 +36,7 @@ namespace MellaVel {
 
 		/// <summary>Read a Macrocell, RLE or MCell pattern file as a fresh <see cref="MultiStatePatternUniverse"/>.
 		/// <paramref name="rule"/> is the donor's rule (null: WireWorld); a rule the file itself names wins.</summary>
-		public static MultiStatePatternUniverse ReadUniverse(byte[] data, StateRule rule = null, int maxMemoryMb = 500) {
+		public static MultiStatePatternUniverse ReadUniverse(byte[] data, StateRule rule = null, int maxMemoryMb = MultiStateHashLife.DefaultMaxMemoryMb) {
 			if (data == null) throw new ArgumentNullException(nameof(data));
 			// Detect sees the raw bytes. The text is decoded only when a reader asks for it, so an
 			// unsupported format is refused before decoding.
@@ -44,7 +44,7 @@ namespace MellaVel {
 		}
 
 		/// <summary>Read a pattern file already decoded to its text: Macrocell, RLE or MCell.</summary>
-		public static MultiStatePatternUniverse ReadUniverse(string text, StateRule rule = null, int maxMemoryMb = 500) {
+		public static MultiStatePatternUniverse ReadUniverse(string text, StateRule rule = null, int maxMemoryMb = MultiStateHashLife.DefaultMaxMemoryMb) {
 			if (text == null) throw new ArgumentNullException(nameof(text));
 			return ReadUniverse(PatternFiles.Detect(text), () => text, rule, maxMemoryMb);
 		}
@@ -82,8 +82,8 @@ namespace MellaVel {
 			string ruleName;
 			BigInteger generation;
 			PatternMetadata metadata;
-			bool twoStateStory;
-			if (format == PatternFormat.Macrocell) box = MultiStateMacrocell.Measure(text(), fallback, out ruleName, out generation, out metadata, out twoStateStory);
+			bool twoState;
+			if (format == PatternFormat.Macrocell) box = MultiStateMacrocell.Measure(text(), fallback, out ruleName, out generation, out metadata, out twoState);
 			else if (format == PatternFormat.Rle) {
 				var body = text();
 				var scan = ScanRle(body, fallback, null);
@@ -91,7 +91,7 @@ namespace MellaVel {
 				ruleName = scan.Named ? scan.Rule.Canonical : null;
 				generation = scan.Generation;
 				metadata = Patterns.RleMetadata(body);
-				twoStateStory = !scan.Extended;
+				twoState = !scan.Extended;
 			} else if (format == PatternFormat.MCell) {
 				var header = MCell.ReadHeader(text());
 				if (header.Board != null) throw new FormatException(MCell.BoardRefusal(header.Board));
@@ -100,12 +100,12 @@ namespace MellaVel {
 				box = mcellExtent.Live;
 				generation = BigInteger.Zero;
 				metadata = header.Metadata;
-				twoStateStory = header.TwoState;
+				twoState = header.TwoState;
 			} else throw TwoStateFormat(format);
 			// A file with no live cell measures as zero by zero at the origin.
-			if (box == null) return new PatternExtent(format, BigInteger.Zero, BigInteger.Zero, BigInteger.Zero, BigInteger.Zero, ruleName, generation, metadata, twoStateStory);
+			if (box == null) return new PatternExtent(format, BigInteger.Zero, BigInteger.Zero, BigInteger.Zero, BigInteger.Zero, ruleName, generation, metadata, twoState);
 			// The box is inclusive. For example, X0 = -2 and X1 = 3 give a width of 6.
-			return new PatternExtent(format, box.Value.X1 - box.Value.X0 + 1, box.Value.Y1 - box.Value.Y0 + 1, box.Value.X0, box.Value.Y0, ruleName, generation, metadata, twoStateStory);
+			return new PatternExtent(format, box.Value.X1 - box.Value.X0 + 1, box.Value.Y1 - box.Value.Y0 + 1, box.Value.X0, box.Value.Y0, ruleName, generation, metadata, twoState);
 		}
 
 		/// <summary>Read a Macrocell, RLE or MCell pattern file as a <see cref="PatternSnapshot"/> of <paramref name="universe"/>.</summary>
@@ -249,13 +249,13 @@ namespace MellaVel {
 			bool extended = ruleName != null && !RuleString.TryCompile(ruleName, out _);            // a rule that isn't two-state reads the multi-state marks
 			foreach (var ch in body) if (Patterns.MarksExtended(ch)) extended = true;
 			var rule = ruleName == null ? fallback : HeaderRule(ruleName, fallback, text);
-			bool inEditingBox = BigInteger.Abs(posX) <= 1000000000L && BigInteger.Abs(posY) <= 1000000000L;
+			bool inEditingBox = BigInteger.Abs(posX) <= MultiStateHashLife.EditLimit && BigInteger.Abs(posY) <= MultiStateHashLife.EditLimit;
 			// An origin outside the box becomes 0 rather than failing. Only a live cell refuses it
 			// (below), so an empty pattern with a far Pos still reads.
 			long originX = inEditingBox ? (long) posX : 0, originY = inEditingBox ? (long) posY : 0;
-			long px = 0, py = 0, lineX = 0, lineY = 0;
+			long px = 0, py = 0, width = 0, height = 0;
 			long minX = long.MaxValue, maxX = -1, minY = long.MaxValue, maxY = -1;
-			int top = 0;
+			int maxState = 0;
 			char tag = '\0';                                     // a pending 'p'-'y' state tag
 			long tagRun = 1;
 
@@ -295,13 +295,13 @@ namespace MellaVel {
 
 				// Dead runs only move the cursor. They never widen the extent or reach emit.
 				if (state != 0) {
-					lineX = Math.Max(lineX, Math.Min(px + run, RunCap));
-					lineY = Math.Max(lineY, py + 1);
-					top = Math.Max(top, state);
+					width = Math.Max(width, Math.Min(px + run, RunCap));
+					height = Math.Max(height, py + 1);
+					maxState = Math.Max(maxState, state);
 					if (run > 0) {
 						if (!inEditingBox) throw new ArgumentOutOfRangeException(null, $"#CXRLE Pos={posX},{posY} lies outside the editing box |x|, |y| <= 1,000,000,000");
 						// The run's last cell is px + run - 1; writers stay in the editing box, so checking pasted runs only catches corrupt files.
-						if (originX + px + run - 1 > 1000000000L || originY + py > 1000000000L) HashLife.CheckBox(originX, originY, originX + px + run - 1, originY + py);
+						if (originX + px + run - 1 > MultiStateHashLife.EditLimit || originY + py > MultiStateHashLife.EditLimit) HashLife.CheckBox(originX, originY, originX + px + run - 1, originY + py);
 						minX = Math.Min(minX, px);
 						maxX = Math.Max(maxX, px + run - 1);
 						minY = Math.Min(minY, py);
@@ -314,13 +314,13 @@ namespace MellaVel {
 			if (tag != '\0') throw new FormatException($"unsupported RLE tag: '{tag}'");
 			// States run from 0 to States - 1, so the highest state seen must be below the rule's
 			// count.
-			if (top >= rule.States) throw new FormatException($"the file holds state {top}, which {rule.Canonical} doesn't have ({rule.States} states)");
+			if (maxState >= rule.States) throw new FormatException($"the file holds state {maxState}, which {rule.Canonical} doesn't have ({rule.States} states)");
 
 			bool any = maxX >= 0;
-			if (any) HashLife.CheckBox(originX, originY, originX + lineX - 1, originY + lineY - 1);
+			if (any) HashLife.CheckBox(originX, originY, originX + width - 1, originY + height - 1);
 			return new RleScan {
 				Rule = rule, Named = ruleName != null, Generation = generation,
-				X0 = originX, Y0 = originY, Width = lineX, Height = lineY,
+				X0 = originX, Y0 = originY, Width = width, Height = height,
 				Box = any ? new CellBox(originX + minX, originY + minY, originX + maxX, originY + maxY) : default(CellBox?),
 				Extended = extended,
 			};
@@ -355,7 +355,7 @@ namespace MellaVel {
 			}
 			var box = boundingBox.Value;
 			// The bounds are checked before the casts to long below.
-			if (BigInteger.Abs(box.X0) > 1000000000L || BigInteger.Abs(box.X1) > 1000000000L || BigInteger.Abs(box.Y0) > 1000000000L || BigInteger.Abs(box.Y1) > 1000000000L) {
+			if (BigInteger.Abs(box.X0) > MultiStateHashLife.EditLimit || BigInteger.Abs(box.X1) > MultiStateHashLife.EditLimit || BigInteger.Abs(box.Y0) > MultiStateHashLife.EditLimit || BigInteger.Abs(box.Y1) > MultiStateHashLife.EditLimit) {
 				throw new InvalidOperationException($"the pattern {box} reaches outside the editing box |x|, |y| <= 1,000,000,000; " + "RLE can't carry it — save as Macrocell");
 			}
 			long left = (long) box.X0, top = (long) box.Y0, right = (long) box.X1, bottom = (long) box.Y1;

@@ -181,7 +181,7 @@ public static class MultiStateMacrocell
     public PatternMetadata Metadata = PatternMetadata.Empty;
   }
 
-  public static MultiStateHashLife Read(byte[] data, StateRule? rule = null, int maxMemoryMb = 500)
+  public static MultiStateHashLife Read(byte[] data, StateRule? rule = null, int maxMemoryMb = MultiStateHashLife.DefaultMaxMemoryMb)
   {
     if (data == null)
     {
@@ -192,7 +192,7 @@ public static class MultiStateMacrocell
     return Read(PatternText.Decode(PatternText.Inflate(data)), rule, maxMemoryMb);
   }
 
-  public static MultiStateHashLife Read(string text, StateRule? rule = null, int maxMemoryMb = 500)
+  public static MultiStateHashLife Read(string text, StateRule? rule = null, int maxMemoryMb = MultiStateHashLife.DefaultMaxMemoryMb)
   {
     return Parse(text, rule, maxMemoryMb).universe;
   }
@@ -384,10 +384,10 @@ public static class MultiStateMacrocell
       long level = fields[0];
 
       // The upper bound also makes the int cast below lossless.
-      if (level > 512)
+      if (level > MultiStateHashLife.MaxLevel)
       {
         throw new FormatException(
-          $"line {number}: level {level} is past the deepest tree, level {512}");
+          $"line {number}: level {level} is past the deepest tree, level {MultiStateHashLife.MaxLevel}");
       }
 
       if (level == 0)
@@ -478,9 +478,9 @@ public static class MultiStateMacrocell
   {
     // Bit 8*y + x holds cell (x, y), with rows running top to bottom. Each level 1 leaf gets its
     // NW, NE, SW, SE cells in bytes 0 to 3, as Leaf expects. For example, bit 9 is cell (1,1),
-    // which is NE... SE of the first leaf.
+    // which is SE of the first leaf.
     Span<int> quarters = stackalloc int[4];
-    Span<int> halves = stackalloc int[4];
+    Span<int> leaves = stackalloc int[4];
 
     for (int q = 0; q < 4; ++q)
     {
@@ -491,13 +491,13 @@ public static class MultiStateMacrocell
       {
         int x = x0 + 2 * (h & 1);
         int y = y0 + 2 * (h >> 1);
-        ulong cell = ((bits >> (8 * y + x)) & 1UL) | (((bits >> (8 * y + (x + 1))) & 1UL) << 8)
+        ulong states = ((bits >> (8 * y + x)) & 1UL) | (((bits >> (8 * y + (x + 1))) & 1UL) << 8)
           | (((bits >> (8 * (y + 1) + x)) & 1UL) << 16) | (((bits >> (8 * (y + 1) + (x + 1))) & 1UL) << 24);
 
-        halves[h] = store.Leaf((int)cell);
+        leaves[h] = store.Leaf((int)states);
       }
 
-      quarters[q] = store.Join(halves[0], halves[1], halves[2], halves[3]);
+      quarters[q] = store.Join(leaves[0], leaves[1], leaves[2], leaves[3]);
     }
 
     return store.Join(quarters[0], quarters[1], quarters[2], quarters[3]);
@@ -645,7 +645,7 @@ public static class MultiStateMacrocell
    * Reads the timeline a `WriteTimeline` file holds: every frame becomes a
    * snapshot of the one universe the file builds.
    */
-  public static MultiStateTimeline ReadTimeline(byte[] data, StateRule? rule = null, int maxMemoryMb = 500)
+  public static MultiStateTimeline ReadTimeline(byte[] data, StateRule? rule = null, int maxMemoryMb = MultiStateHashLife.DefaultMaxMemoryMb)
   {
     if (data == null)
     {
@@ -655,7 +655,7 @@ public static class MultiStateMacrocell
     return ReadTimeline(PatternText.Decode(PatternText.Inflate(data)), rule, maxMemoryMb);
   }
 
-  public static MultiStateTimeline ReadTimeline(string text, StateRule? rule = null, int maxMemoryMb = 500)
+  public static MultiStateTimeline ReadTimeline(string text, StateRule? rule = null, int maxMemoryMb = MultiStateHashLife.DefaultMaxMemoryMb)
   {
     var (universe, built) = Parse(text, rule, maxMemoryMb);
 
@@ -745,7 +745,7 @@ public static class MultiStateMacrocell
 
     // The indices are distinct and below the frame count, so equal counts mean every index from 0
     // up is present. Otherwise the loop stops at the lowest one missing.
-    if ((BigInteger)named.Count != frames)
+    if (named.Count != frames)
     {
       BigInteger missing = BigInteger.Zero;
 
@@ -766,7 +766,7 @@ public static class MultiStateMacrocell
       var (root, level) = universe.Place(built.Nodes[i], built.Levels[i]);
 
       // For example, first 10 and step 4 put frame 2 at generation 18.
-      places.Add((root, level, first + (BigInteger)f * step));
+      places.Add((root, level, first + f * step));
     }
 
     return (step, places);

@@ -69,11 +69,11 @@ public static class PatternFiles
     /// <remarks>
     /// The universe's rule is the pattern's own, or B3/S23 where the pattern names none.
     /// </remarks>
-    public static PatternUniverse ReadUniverse(byte[] data, int maxMemoryMb = 500) =>
+    public static PatternUniverse ReadUniverse(byte[] data, int maxMemoryMb = HashLife.DefaultMaxMemoryMb) =>
         ReadUniverse(Recognize(data), maxMemoryMb);
 
     /// <summary>Reads a pattern into its own universe, as ReadUniverse from its file's text.</summary>
-    public static PatternUniverse ReadUniverse(string text, int maxMemoryMb = 500) =>
+    public static PatternUniverse ReadUniverse(string text, int maxMemoryMb = HashLife.DefaultMaxMemoryMb) =>
         ReadUniverse(Recognize(text), maxMemoryMb);
 
     /// <summary>
@@ -163,14 +163,14 @@ public static class PatternFiles
     private static PatternFormat Unlabeled(List<string> lines)
     {
         bool lifeCells = true;      // every character so far is '.', 'O' or '*'
-        string? pattern = null;     // the first line not a '#' comment: an RLE header, if the pattern has one
+        string? header = null;      // the first line not a '#' comment: an RLE header, if the pattern has one
         foreach (var line in lines)
         {
             var text = TextLines.Strip(line);
             if (text.Length == 0) continue;
             // Only the first line not starting with '#' can be an RLE header. '#' lines still go
             // through the character test below, so any '#' line makes lifeCells false.
-            if (pattern is null && text[0] != '#') pattern = text;
+            if (header is null && text[0] != '#') header = text;
             foreach (var c in text)
             {
                 if (c is '.' or 'O' or '*') continue;
@@ -180,7 +180,7 @@ public static class PatternFiles
         // A recognised header decides RLE even when the body would pass as Plaintext. Otherwise
         // any character besides '.', 'O' and '*' also means RLE, so ".O.\n..O\nOOO" is Plaintext
         // with no '!' line.
-        if (pattern is not null && Patterns.IsRleHeader(pattern)) return PatternFormat.Rle;
+        if (header is not null && Patterns.IsRleHeader(header)) return PatternFormat.Rle;
         if (!lifeCells) return PatternFormat.Rle;
         // A file of nothing but dots and cells is Plaintext.
         return PatternFormat.Plaintext;
@@ -215,7 +215,7 @@ public static class PatternFiles
         var lines = TextLines.Split(text);
         // This counts every non-comment line, blank ones included, and is the y of the next row;
         // '!' lines do not advance it.
-        long column = 0;
+        long y = 0;
         for (int n = 0; n < lines.Count; n++)
         {
             var line = TextLines.Strip(lines[n]);
@@ -228,12 +228,12 @@ public static class PatternFiles
                 continue;
             }
             var row = TextLines.StripEnd(lines[n]);
-            RowRuns(row, BigInteger.Zero, column, n + 1, plaintext: true, found);
-            column++;
+            RowRuns(row, BigInteger.Zero, y, n + 1, plaintext: true, found);
+            y++;
             // Height reaches only the last non-empty row, so trailing blank lines add nothing,
             // while blank lines between rows still count. Width is the longest row once trailing
             // whitespace is removed.
-            if (row.Length > 0) { found.Width = Math.Max(found.Width, row.Length); found.Height = column; }
+            if (row.Length > 0) { found.Width = Math.Max(found.Width, row.Length); found.Height = y; }
         }
         found.Metadata = meta.Result();
         return found;
@@ -274,10 +274,10 @@ public static class PatternFiles
         // several is returned unchanged.
         if (slash >= 0 && value.LastIndexOf('/') == slash)
         {
-            var born = new bool[9];
-            var stay = new bool[9];
-            bool life = true;
-            for (int i = 0; i < value.Length && life; i++)
+            var survival = new bool[9];
+            var birth = new bool[9];
+            bool valid = true;
+            for (int i = 0; i < value.Length && valid; i++)
             {
                 var c = value[i];
                 if (i == slash) continue;
@@ -285,16 +285,16 @@ public static class PatternFiles
                 // those after it become the birth counts after "B". For example "23/3" becomes
                 // "B3/S23", and "/3" becomes "B3/S". A 9 or any other character leaves the value
                 // unchanged.
-                if (c is < '0' or > '8') life = false;
-                else if (i < slash) born[c - '0'] = true;
-                else stay[c - '0'] = true;
+                if (c is < '0' or > '8') valid = false;
+                else if (i < slash) survival[c - '0'] = true;
+                else birth[c - '0'] = true;
             }
-            if (life)
+            if (valid)
             {
                 var b = new StringBuilder("B");
-                for (int n = 0; n < 9; n++) if (stay[n]) b.Append((char)('0' + n));
+                for (int n = 0; n < 9; n++) if (birth[n]) b.Append((char)('0' + n));
                 b.Append("/S");
-                for (int n = 0; n < 9; n++) if (born[n]) b.Append((char)('0' + n));
+                for (int n = 0; n < 9; n++) if (survival[n]) b.Append((char)('0' + n));
                 return b.ToString();
             }
         }
@@ -337,8 +337,7 @@ public static class PatternFiles
             else if (line.Length > 0)
             {
                 var cell = Cell(line, number, "a cell");
-                var x = cell.X; var y = cell.Y;
-                found.Add(new LiveRun(x, y, 1));
+                found.Add(new LiveRun(cell.X, cell.Y, 1));
             }
         }
         found.Metadata = meta.Result();
@@ -384,25 +383,25 @@ public static class PatternFiles
     /// <summary>Trims a decoded <paramref name="cells"/> grid to its live cells.</summary>
     private static PatternFile Trimmed(PatternFormat format, byte[] cells, int width, int height)
     {
-        // In this loop right starts at width and only shrinks, ending as the smallest column with
-        // a live cell, while left ends as the largest. top is taken at the first live cell, while
-        // left is still -1. In a 6-wide grid with cells only in columns 2 and 4, w is 4 - 2 + 1 =
+        // In this loop left starts at width and only shrinks, ending as the smallest column with
+        // a live cell, while right ends as the largest. top is taken at the first live cell, while
+        // right is still -1. In a 6-wide grid with cells only in columns 2 and 4, w is 4 - 2 + 1 =
         // 3.
-        var (left, top, right, bottom) = (-1, -1, width, -1);
+        var (left, top, right, bottom) = (width, -1, -1, -1);
         for (int i = 0; i < height; i++)
             for (int j = 0; j < width; j++)
                 if (cells[i * width + j] != 0)
                 {
-                    if (left < 0) top = i;
+                    if (right < 0) top = i;
                     bottom = i; // ends up the last row holding a cell
-                    right = Math.Min(right, j);
-                    left = Math.Max(left, j);
+                    left = Math.Min(left, j);
+                    right = Math.Max(right, j);
                 }
         if (top < 0) throw new FormatException("the pattern has no live cells");
-        var (w, h) = (left - right + 1, bottom - top + 1);
+        var (w, h) = (right - left + 1, bottom - top + 1);
         var small = new byte[w * h];
-        for (int i = 0; i < h; i++) Array.Copy(cells, (top + i) * width + right, small, i * w, w);
-        return new PatternFile(format, small, w, h, right, top, null, BigInteger.Zero, PatternMetadata.Empty);
+        for (int i = 0; i < h; i++) Array.Copy(cells, (top + i) * width + left, small, i * w, w);
+        return new PatternFile(format, small, w, h, left, top, null, BigInteger.Zero, PatternMetadata.Empty);
     }
 
     private static PatternFile Read(PatternFiles.Recognized found, long? maxCells, bool trim)
@@ -546,7 +545,7 @@ public static class PatternFiles
     /// <summary>A Macrocell pattern, decoded over the bounding box of its live cells.</summary>
     private static PatternFile ReadMacrocell(string text, long? maxCells)
     {
-        var universe = Macrocell.ReadWithMetadata(text, 500, out var meta);
+        var universe = Macrocell.ReadWithMetadata(text, HashLife.DefaultMaxMemoryMb, out var meta);
         if (universe.BoundingBox is not CellBox box) throw new FormatException("the Macrocell pattern has no live cells");
         var (width, height) = (box.X1 - box.X0 + 1, box.Y1 - box.Y0 + 1);
         Check(width, height, maxCells);
@@ -559,7 +558,7 @@ public static class PatternFiles
         var format = found.Format;
         if (format is PatternFormat.Png or PatternFormat.Bmp)
         {
-            var (width, height) = format == PatternFormat.Png ? PngGrid.MeasureLive(found.Data!) : PatternImages.BmpMeasure(found.Data!);
+            var (width, height) = format == PatternFormat.Png ? PngGrid.Measure(found.Data!) : PatternImages.BmpMeasure(found.Data!);
             return new PatternExtent(format, width, height, 0, 0, null, BigInteger.Zero, PatternMetadata.Empty);
         }
         if (format == PatternFormat.Rle) return MeasureRle(found.Text!);
@@ -714,8 +713,8 @@ public static class PatternFiles
         if (live.Box is not CellBox box) return;
         // The box is tested while it is still BigInteger, so the long casts below cannot overflow.
         // A pattern with no live cells returns before this point and pastes nothing.
-        if (BigInteger.Abs(box.X0) > 1000000000 || BigInteger.Abs(box.Y0) > 1000000000
-            || BigInteger.Abs(box.X1) > 1000000000 || BigInteger.Abs(box.Y1) > 1000000000)
+        if (BigInteger.Abs(box.X0) > HashLife.EditLimit || BigInteger.Abs(box.Y0) > HashLife.EditLimit
+            || BigInteger.Abs(box.X1) > HashLife.EditLimit || BigInteger.Abs(box.Y1) > HashLife.EditLimit)
             throw new ArgumentOutOfRangeException(null, $"{box} reaches outside the editing box |x|, |y| <= 1,000,000,000 (spec/hashlife.md \"Editing\")");
         var blocks = new Dictionary<long, ulong>();
         // The runs and the paste bounds are both shifted by -1 in y, so they stay aligned with

@@ -118,12 +118,11 @@ namespace MellaVel
 
         private static string Value(string value, string what)
         {
-            string text = value;
-            for (int i = 0; i < text.Length; i += 1)
+            for (int i = 0; i < value.Length; i += 1)
             {
                 // Line ends are refused before stripping, so even a trailing line end throws
                 // rather than being trimmed away.
-                if (TextLines.IsBreak(text[i]))
+                if (TextLines.IsBreak(value[i]))
                 {
                     throw new ArgumentException($"the metadata's {what} holds a line end: '{value}'");
                 }

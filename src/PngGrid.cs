@@ -146,7 +146,7 @@ namespace MellaVel
             return new PngHeader(width, height, depth, colorType, data[at + 12] == 1);
         }
 
-        internal static (long Width, long Height) MeasureLive(byte[] data)
+        internal static (long Width, long Height) Measure(byte[] data)
         {
             PngHeader header = Header(data);
             return (header.Width, header.Height);
